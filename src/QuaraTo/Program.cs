@@ -122,12 +122,12 @@ namespace QuaraTo
                     if ( CreateSSLCert( cSSLCert, myParser.caRootCertIn) )
                     {
                         //Success
-                        myLogger.AddEvent(Globals._LogStorage.LogInfo, "SSL certificate '{0}' has been successfully created.", myParser.outputFile );
+                        myLogger.AddEvent(Globals._LogStorage.LogResult, "SSL certificate '{0}' has been successfully created.", myParser.outputFile );
                     }
                     else
                     {
                         //Failure
-                        myLogger.AddEvent(Globals._LogStorage.LogInfo, "SSL certificate '{0}' could not be generated; recheck settings.", myParser.outputFile);
+                        myLogger.AddEvent(Globals._LogStorage.LogResult, "SSL certificate '{0}' could not be generated; recheck settings.", myParser.outputFile);
                     }
 
                     break;
@@ -136,12 +136,12 @@ namespace QuaraTo
                     if (CreateSSHServerHostKey(myParser.outputFile, myParser.keySize))
                     {
                         //Success
-                        myLogger.AddEvent(Globals._LogStorage.LogInfo, "SSH host key '{0}' has been successfully created.", myParser.outputFile);
+                        myLogger.AddEvent(Globals._LogStorage.LogResult, "SSH host key '{0}' has been successfully created.", myParser.outputFile);
                     }
                     else
                     {
                         //Failure
-                        myLogger.AddEvent(Globals._LogStorage.LogInfo, "SSH host key '{0}' could not be generated; recheck settings.", myParser.outputFile);
+                        myLogger.AddEvent(Globals._LogStorage.LogResult, "SSH host key '{0}' could not be generated; recheck settings.", myParser.outputFile);
                     }
                     break;
                 case Globals._FunctionType.CreateCARootCert:
@@ -155,12 +155,12 @@ namespace QuaraTo
                     if ( CreateCARootCert( cCARootCert) )
                     {
                         //Success
-                        myLogger.AddEvent(Globals._LogStorage.LogInfo, "CA root cert and private key '{0}' have been successfully created.", myParser.outputFile);
+                        myLogger.AddEvent(Globals._LogStorage.LogResult, "CA root cert and private key '{0}' have been successfully created.", myParser.outputFile);
                     }
                     else
                     {
                         //Failure
-                        myLogger.AddEvent(Globals._LogStorage.LogInfo, "CA root cert and private key '{0}' could not be generated; recheck settings.", myParser.outputFile);
+                        myLogger.AddEvent(Globals._LogStorage.LogResult, "CA root cert and private key '{0}' could not be generated; recheck settings.", myParser.outputFile);
                     }
 
                     break;
@@ -175,12 +175,12 @@ namespace QuaraTo
                     if ( GenerateCSR( cCSR ) )
                     {
                         //Success
-                        myLogger.AddEvent(Globals._LogStorage.LogInfo, "CSR and private key '{0}' have been successfully created.", myParser.outputFile);
+                        myLogger.AddEvent(Globals._LogStorage.LogResult, "CSR and private key '{0}' have been successfully created.", myParser.outputFile);
                     }
                     else
                     {
                         //Failure
-                        myLogger.AddEvent(Globals._LogStorage.LogInfo, "CSR and private key '{0}' could not be generated; recheck settings.", myParser.outputFile);
+                        myLogger.AddEvent(Globals._LogStorage.LogResult, "CSR and private key '{0}' could not be generated; recheck settings.", myParser.outputFile);
                     }
 
                     break;
@@ -189,11 +189,11 @@ namespace QuaraTo
                     // key input is used without one and gets ".p15" appended.
                     if (ImportSignedCSR(myParser.signedCertIn, myParser.privKeyIn, myParser.outputFile) )
                     {
-                        myLogger.AddEvent(Globals._LogStorage.LogInfo, "Importing certificate '{0}' has successfully completed.", myParser.outputFile);
+                        myLogger.AddEvent(Globals._LogStorage.LogResult, "Importing certificate '{0}' has successfully completed.", myParser.outputFile);
                     }
                     else
                     {
-                        myLogger.AddEvent(Globals._LogStorage.LogInfo, "Importing certificate '{0}' could not be completed; recheck settings.", myParser.outputFile);
+                        myLogger.AddEvent(Globals._LogStorage.LogResult, "Importing certificate '{0}' could not be completed; recheck settings.", myParser.outputFile);
                     }
 
                     break;
