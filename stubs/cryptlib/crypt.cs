@@ -93,7 +93,7 @@ namespace cryptlib
             public PublicKey PublicKey;
             public bool SelfSigned, Ca;
             public int KeyUsage;
-            public byte[] Signed;
+            public byte[] SignedRequest;
             public X509Certificate2 X509;
         }
 
@@ -172,7 +172,7 @@ namespace cryptlib
                     break;
                 case CERTINFO_CERTREQUEST:
                     Cert request = Get<Cert>(value, -3);
-                    if (request.Signed == null)
+                    if (request.SignedRequest == null)
                         throw new CryptException(-11);
                     c.Subject = new Dictionary<int, string>(request.Subject);
                     c.AltNames = new List<(int, byte[])>(request.AltNames);
@@ -350,7 +350,7 @@ namespace cryptlib
 
             if (c.Type == CERTTYPE_CERTREQUEST)
             {
-                c.Signed = request.CreateSigningRequest(generator);
+                c.SignedRequest = request.CreateSigningRequest(generator);
                 return;
             }
 
@@ -367,20 +367,16 @@ namespace cryptlib
             serial[0] = (byte)((serial[0] & 0x7F) | 0x40);
 
             c.X509 = request.Create(issuer, generator, from, to, serial);
-            c.Signed = c.X509.RawData;
         }
 
         public static int ExportCert(byte[] buffer, int maxLength, int format, int cert)
         {
             Cert c = Get<Cert>(cert, -4);
-            if (c.Signed == null)
-                throw new CryptException(-11);
-
-            byte[] data = c.Signed;
+            byte[] data = c.X509 != null ? c.X509.RawData : c.SignedRequest ?? throw new CryptException(-11);
             if (format == CERTFORMAT_TEXT_CERTIFICATE)
             {
-                string label = c.Type == CERTTYPE_CERTREQUEST ? "CERTIFICATE REQUEST" : "CERTIFICATE";
-                data = Encoding.ASCII.GetBytes(PemEncoding.WriteString(label, c.Signed) + "\n");
+                string label = c.X509 != null ? "CERTIFICATE" : "CERTIFICATE REQUEST";
+                data = Encoding.ASCII.GetBytes(PemEncoding.WriteString(label, data) + "\n");
             }
             return CopyOut(data, buffer, maxLength);
         }
@@ -390,7 +386,7 @@ namespace cryptlib
             try
             {
                 X509Certificate2 x509 = X509CertificateLoader.LoadCertificate(data);
-                return Add(new Cert { Type = CERTTYPE_CERTIFICATE, X509 = x509, Signed = x509.RawData });
+                return Add(new Cert { Type = CERTTYPE_CERTIFICATE, X509 = x509 });
             }
             catch (CryptographicException)
             {
