@@ -195,9 +195,8 @@ namespace QuaraTo
 						try
 						{
 							// Only 1024 or 2048 pass here, although Certificate.SetKeySize also
-							// accepts 4096. Non-numeric text gives FormatException. A number too
-							// large for int would throw OverflowException, which is not caught
-							// here.
+							// accepts 4096. Non-numeric text gives FormatException, a number too
+							// large for int OverflowException.
 							keySize = Convert.ToInt32(commandLineArgs[++i]);
 							if ((keySize != 1024)
 								&& (keySize != 2048))
@@ -210,6 +209,10 @@ namespace QuaraTo
 							return _ParseError.ParseErrorArgumentMismatch;
 						}
 						catch (FormatException)
+						{
+							return _ParseError.ParseErrorKeySize;
+						}
+						catch (OverflowException)
 						{
 							return _ParseError.ParseErrorKeySize;
 						}
@@ -339,11 +342,10 @@ namespace QuaraTo
 
 			// Additional timestamp validation ...
 			if (validityFromDN > 0
-				|| validityToDN > 0)
+				&& validityToDN > 0)
 			{
-				// This only runs when at least one bound was given. If only -f is set, To stays 0,
-				// so any positive From fails the check. If only -t is set, From is 0 and the check
-				// passes.
+				// This only runs when both bounds were given; with one alone the certificate
+				// keeps its default validity.
 				if (validityFromDN > validityToDN)
 				{
 					return _ParseError.ParseErrorTimestampRange;

@@ -170,7 +170,7 @@ namespace QuaraTo
         {
             DateTime origin = new DateTime(1970, 1, 1, 0, 0, 0).AddSeconds(Convert.ToDouble(lSecondsIn));
 
-            return origin.ToString("MM/dd/yyyy");
+            return origin.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 
@@ -211,10 +211,10 @@ namespace QuaraTo
             // The timestamp is read separately for each file, so the two entries for one
             // LogResultError event can differ by a second.
             if ((logStorage == Globals._LogStorage.LogError) || (logStorage == Globals._LogStorage.LogResultError))
-                File.AppendAllText(ErrorLogFilename, "[" + DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss") + "] " + formattedMessage + Environment.NewLine);
+                File.AppendAllText(ErrorLogFilename, "[" + DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) + "] " + formattedMessage + Environment.NewLine);
 
             if ((logStorage == Globals._LogStorage.LogResult) || (logStorage == Globals._LogStorage.LogResultError))
-                File.AppendAllText(ResultLogFilename, "[" + DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss") + "] " + formattedMessage + Environment.NewLine);
+                File.AppendAllText(ResultLogFilename, "[" + DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) + "] " + formattedMessage + Environment.NewLine);
         }
     }
 }

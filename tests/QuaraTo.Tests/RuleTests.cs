@@ -26,7 +26,7 @@ namespace QuaraTo.Tests
         [InlineData(_ParseError.ParseErrorCARootDoesNotExist, "-r", "NoSuchRoot")]
         [InlineData(_ParseError.ParseErrorSignedCertDoesNotExist, "-s", "NoSuch.crt")]
         [InlineData(_ParseError.ParseErrorTimestampRange, "--sshkey", "-o", "F", "-f", "01/02/2016", "-t", "01/01/2016")]
-        [InlineData(_ParseError.ParseErrorTimestampRange, "--sshkey", "-o", "F", "-f", "01/02/2016")]
+        [InlineData(_ParseError.ParseErrorNone, "--sshkey", "-o", "F", "-f", "01/02/2016")]
         [InlineData(_ParseError.ParseErrorNone, "--sshkey", "-o", "F", "-f", "01/01/2016", "-t", "01/02/2016")]
         public void ArgsParser_ChecksRequiredOptionsAndValues(_ParseError expected, params string[] args)
         {
@@ -37,6 +37,8 @@ namespace QuaraTo.Tests
         public void Globals_ConvertsDatesBothWays()
         {
             Assert.Equal(1451606400, ConvertTimeStampToSeconds("01/01/2016"));
+            Assert.Equal("01/01/2016", ConvertSecondsToTimeStamp(1451606400));
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
             Assert.Equal("01/01/2016", ConvertSecondsToTimeStamp(1451606400));
             Assert.Throws<FormatException>(() => ConvertTimeStampToSeconds("1/1/2016"));
         }
