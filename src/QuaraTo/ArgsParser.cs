@@ -40,7 +40,7 @@ namespace QuaraTo
 
 			functionType = _FunctionType.Unknown;
 			// Used when -k is not given. This matches the Certificate default.
-			keySize = 2048;
+			keySize = _certDefaultKeySize;
 		}
 		
 		/// <summary>

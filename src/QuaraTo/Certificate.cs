@@ -28,7 +28,7 @@ namespace QuaraTo
 		/// </summary>
 		public Certificate()
 		{
-			keySize = 2048;
+			keySize = Globals._certDefaultKeySize;
 		}
 
 		/// <summary>

@@ -106,7 +106,7 @@ namespace QuaraTo
             // is created, so every later object is made with them.
             crypt.SetAttribute(crypt.UNUSED, 106, 2);
             crypt.SetAttribute(crypt.UNUSED, 118, 1);
-            crypt.SetAttribute(crypt.UNUSED, 114, 5000);
+            crypt.SetAttribute(crypt.UNUSED, 114, Globals._certKeyingIterations);
 
             //All input values appear to be valid, proceed to usage processing
             switch (myParser.functionType)
