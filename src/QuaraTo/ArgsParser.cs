@@ -101,7 +101,7 @@ namespace QuaraTo
 							{
 								// This is built only to test the code. RegionInfo throws
 								// ArgumentException for a name it does not know.
-								RegionInfo cInfo = new RegionInfo(countryDN);
+								new RegionInfo(countryDN);
 							}
 							catch (ArgumentException)
 							{

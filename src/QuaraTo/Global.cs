@@ -168,9 +168,7 @@ namespace QuaraTo
         /// </summary>
         public static string ConvertSecondsToTimeStamp(long lSecondsIn)
         {
-            DateTime origin = new DateTime(1970, 1, 1, 0, 0, 0).AddSeconds(Convert.ToDouble(lSecondsIn));
-
-            return origin.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            return new DateTime(1970, 1, 1, 0, 0, 0).AddSeconds(lSecondsIn).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 

@@ -113,7 +113,7 @@ namespace QuaraTo
             {
                 case Globals._FunctionType.CreateSSLCert:
                     //Prepare the input SSL/TLS cert object
-                    Certificate cSSLCert = new Certificate(myParser.outputFile, Convert.ToInt32(myParser.keySize), myParser.commonNameDN,
+                    Certificate cSSLCert = new Certificate(myParser.outputFile, myParser.keySize, myParser.commonNameDN,
                         myParser.countryDN, myParser.stateProvinceDN, myParser.localityDN, myParser.organizationDN,
                         myParser.organizationalUnitDN, myParser.validityFromDN, myParser.validityToDN, myParser.emailAddressSAN,
                         myParser.uriNameSAN, myParser.dnsNameSAN, myParser.ipAddressSAN);
@@ -146,7 +146,7 @@ namespace QuaraTo
                     break;
                 case Globals._FunctionType.CreateCARootCert:
                     //Prepare the input CA Root cert object
-                    Certificate cCARootCert = new Certificate(myParser.outputFile, Convert.ToInt32(myParser.keySize), myParser.commonNameDN,
+                    Certificate cCARootCert = new Certificate(myParser.outputFile, myParser.keySize, myParser.commonNameDN,
                         myParser.countryDN, myParser.stateProvinceDN, myParser.localityDN, myParser.organizationDN,
                         myParser.organizationalUnitDN, myParser.validityFromDN, myParser.validityToDN, myParser.emailAddressSAN,
                         myParser.uriNameSAN, myParser.dnsNameSAN, myParser.ipAddressSAN);
@@ -166,7 +166,7 @@ namespace QuaraTo
                     break;
                 case Globals._FunctionType.CreateCSR:
                     //Prepare the input CSR object
-                    Certificate cCSR = new Certificate(myParser.outputFile, Convert.ToInt32(myParser.keySize), myParser.commonNameDN,
+                    Certificate cCSR = new Certificate(myParser.outputFile, myParser.keySize, myParser.commonNameDN,
                         myParser.countryDN, myParser.stateProvinceDN, myParser.localityDN, myParser.organizationDN,
                         myParser.organizationalUnitDN, myParser.validityFromDN, myParser.validityToDN, myParser.emailAddressSAN,
                         myParser.uriNameSAN, myParser.dnsNameSAN, myParser.ipAddressSAN);
@@ -568,15 +568,9 @@ namespace QuaraTo
             //Read-In the file
             byte[] file_buffer = File.ReadAllBytes(file);
 
-            //Write back the contents appended to the buffer of the file.
-            List<byte> arrFlashFile = new List<byte>();
-
             //Check if file exists
             if ( File.Exists( file ) )
             {
-                //Copy over the file buffer
-                arrFlashFile.InsertRange(0, file_buffer);
-
                 //Create header
                 header.headerVersion = 1;
                 header.appVersion = 1;
@@ -586,7 +580,7 @@ namespace QuaraTo
                 header.fileVersion = 1;
                 header.fileType = (int)eType;
                 // fileSize counts only the keyset bytes, not the header written in front of them.
-                header.fileSize = arrFlashFile.Count;
+                header.fileSize = file_buffer.Length;
                 // The checksum result is read as a 32-bit int from its first 4 bytes.
                 header.fileCrc = BitConverter.ToInt32(RENVOFENHeader.ComputeRhodesChecksum(file_buffer), 0);
                 // The header checksum covers all other header fields, so it must be computed last,
