@@ -16,7 +16,7 @@ namespace QuaraTo
 		private string organization;
 		private string organizationalUnit;
 		private long validityPeriodStart;
-		private long validtyPeriodEnd;
+		private long validityPeriodEnd;
 		private string contactEmailAddress;
 		private string uriName;
 		private string dnsName;
@@ -43,8 +43,8 @@ namespace QuaraTo
 		                   string sLocality,
 		                   string sOrg,
 		                   string sOrgUnit,
-		                   long sValidityStart,
-		                   long sValidityEnd,
+		                   long lValidityStart,
+		                   long lValidityEnd,
 		                   string sEmail,
 		                   string sUriName,
 		                   string sDnsName,
@@ -58,8 +58,8 @@ namespace QuaraTo
 			this.locality = sLocality;
 			this.organization = sOrg;
 			this.organizationalUnit = sOrgUnit;
-			this.validityPeriodStart = sValidityStart;
-			this.validtyPeriodEnd = sValidityEnd;
+			this.validityPeriodStart = lValidityStart;
+			this.validityPeriodEnd = lValidityEnd;
 			this.contactEmailAddress = sEmail;
 			this.uriName = sUriName;
 			this.dnsName = sDnsName;
@@ -166,20 +166,20 @@ namespace QuaraTo
 			return this.validityPeriodStart;
 		}
 
-		public bool SetValidityPeriodStart(long sValidityPeriodStart)
+		public bool SetValidityPeriodStart(long lValidityPeriodStart)
 		{
-			this.validityPeriodStart = sValidityPeriodStart;
+			this.validityPeriodStart = lValidityPeriodStart;
 			return true;
 		}
 		
 		public long GetValidityPeriodEnd()
 		{
-			return this.validtyPeriodEnd;
+			return this.validityPeriodEnd;
 		}
 
-		public bool SetValidityPeriodEnd(long sValidityPeriodEnd)
+		public bool SetValidityPeriodEnd(long lValidityPeriodEnd)
 		{
-			this.validtyPeriodEnd = sValidityPeriodEnd;
+			this.validityPeriodEnd = lValidityPeriodEnd;
 			return true;
 		}
 		

@@ -48,7 +48,7 @@ namespace QuaraTo
 		}
 
 		/// <summary>
-		/// Flash file reockage file type
+		/// File type stored in the flash file header
 		/// </summary>
 		public enum _FlashFileFileType
 		{

@@ -250,13 +250,13 @@ namespace QuaraTo
             crypt.SignCert(subscriberCertChain, cryptContext);
 
             //Create and commit issuer cert object created from CA root cert
-            int issuerCert;
+            int issuerKeyset;
             // When the CA root file cannot be opened, everything created so far is released and
             // the half-written output .p15 is deleted, so a failed run leaves no key file without
             // a certificate.
             try
             {
-                issuerCert = crypt.KeysetOpen(crypt.UNUSED, crypt.KEYSET_FILE, sCaRootCertIn + ".p15", crypt.KEYOPT_READONLY);
+                issuerKeyset = crypt.KeysetOpen(crypt.UNUSED, crypt.KEYSET_FILE, sCaRootCertIn + ".p15", crypt.KEYOPT_READONLY);
             }
             catch (cryptlib.CryptException)
             {
@@ -272,8 +272,8 @@ namespace QuaraTo
             }
             // The keyset can be closed straight after this call; the returned key context stays
             // usable until it is destroyed near the end of the method.
-            int issuerCertContext = crypt.GetPrivateKey(issuerCert, crypt.KEYID_NAME, "Private key", "root");
-            crypt.KeysetClose(issuerCert);
+            int issuerCertContext = crypt.GetPrivateKey(issuerKeyset, crypt.KEYID_NAME, "Private key", "root");
+            crypt.KeysetClose(issuerKeyset);
 
             int signingCertChain = crypt.CreateCert(crypt.UNUSED, cryptlib.crypt.CERTTYPE_CERTIFICATE);
             // The issued certificate copies its subject name, alternative names and public key
@@ -374,11 +374,11 @@ namespace QuaraTo
         }
 
         //Creates a new SSH host key/File
-        static bool CreateSSHServerHostKey(string sOutFile, int sKeySize)
+        static bool CreateSSHServerHostKey(string sOutFile, int iKeySize)
         {
             //Create new private key and subscriber public key context and keypair
             int cryptContext = crypt.CreateContext(crypt.UNUSED, cryptlib.crypt.ALGO_RSA);
-            crypt.SetAttribute(cryptContext, crypt.CTXINFO_KEYSIZE, sKeySize / 8);
+            crypt.SetAttribute(cryptContext, crypt.CTXINFO_KEYSIZE, iKeySize / 8);
             crypt.SetAttributeString(cryptContext, crypt.CTXINFO_LABEL, Encoding.ASCII.GetBytes("Private key"), 0, "Private key".Length);
             crypt.GenerateKey(cryptContext);
 
