@@ -1,6 +1,5 @@
 using System;
 using System.Net;
-using System.Collections.Generic;
 using System.Text;
 using System.IO;
 using System.Diagnostics;
