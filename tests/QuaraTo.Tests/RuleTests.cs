@@ -38,8 +38,16 @@ namespace QuaraTo.Tests
         {
             Assert.Equal(1451606400, ConvertTimeStampToSeconds("01/01/2016"));
             Assert.Equal("01/01/2016", ConvertSecondsToTimeStamp(1451606400));
+            System.Globalization.CultureInfo saved = System.Globalization.CultureInfo.CurrentCulture;
             System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
-            Assert.Equal("01/01/2016", ConvertSecondsToTimeStamp(1451606400));
+            try
+            {
+                Assert.Equal("01/01/2016", ConvertSecondsToTimeStamp(1451606400));
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = saved;
+            }
             Assert.Throws<FormatException>(() => ConvertTimeStampToSeconds("1/1/2016"));
         }
 
